@@ -494,7 +494,7 @@ namespace CyvaNia.ChestStacks
             return false;
         }
 
-        private static bool DropOversized(object __0, int __1, UnityEngine.Vector3 __2, UnityEngine.Quaternion __3, ref object __result)
+        private static bool DropOversized(object __0, int __1, Vector3 __2, Quaternion __3, ref object __result)
         {
             if (__0 == null)
                 return true;
