@@ -59,12 +59,8 @@ namespace UnityEngine
 
     public static class PlayerPrefs
     {
-        private static readonly Dictionary<string, string> Values = new Dictionary<string, string>();
-
-        public static string GetString(string key, string defaultValue) =>
-            Values.TryGetValue(key, out var value) ? value : defaultValue;
-
-        public static void SetString(string key, string value) => Values[key] = value;
+        /// <summary>No preferences are saved here, so every key has its default.</summary>
+        public static string GetString(string key, string defaultValue) => defaultValue;
     }
 
     public static class Time
